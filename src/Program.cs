@@ -397,8 +397,7 @@ namespace SolveMex
                                             Console.WriteLine("Ok!");
 
                                             // Uses the same per-channel window as the encoder
-                                            // above. The inner loop stops before index to, so the
-                                            // last entry of each window is not examined.
+                                            // above.
                                             for (int i = 1; i <= 13; i++)
                                             {
 
@@ -423,7 +422,7 @@ namespace SolveMex
 
                                                 bool someBlocked = false;
 
-                                                for (int j = from; j < to; j++)
+                                                for (int j = from; j <= to; j++)
                                                 {
 
                                                     if (readBuffer[j] == 0)
