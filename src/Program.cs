@@ -58,8 +58,8 @@ namespace SolveMex
             commonNodes.Add(268435729u, "CRMX Nova OEM TX");
 
             byte[] toSend = new byte[0];
-            string mode = "";
-            string mode2 = "";
+            string flexMode = "";
+            string outputPower = "";
             string com = "";
 
             Mode currentMode = Mode.None;
@@ -210,36 +210,36 @@ namespace SolveMex
                                 currentMode = Mode.OutputPower;
 
                                 // The power levels map to the byte values 0 (min) through 3 (high)
-                                // sent after the 'o' command. mode2 keeps the word for the status
-                                // message.
+                                // sent after the 'o' command. outputPower keeps the word for the
+                                // status message.
                                 switch (data)
                                 {
 
                                     case "high":
 
                                         toSend = new byte[] { (byte)'o', (byte)0x03 };
-                                        mode2 = data;
+                                        outputPower = data;
 
                                         continue;
 
                                     case "normal":
 
                                         toSend = new byte[] { (byte)'o', (byte)0x02 };
-                                        mode2 = data;
+                                        outputPower = data;
 
                                         continue;
 
                                     case "low":
 
                                         toSend = new byte[] { (byte)'o', (byte)0x01 };
-                                        mode2 = data;
+                                        outputPower = data;
 
                                         continue;
 
                                     case "min":
 
                                         toSend = new byte[] { (byte)'o', (byte)0x00 };
-                                        mode2 = data;
+                                        outputPower = data;
 
                                         continue;
 
@@ -259,7 +259,7 @@ namespace SolveMex
                                 if (data == "pin")
                                 {
 
-                                    mode = data;
+                                    flexMode = data;
 
                                     toSend = new byte[] { (byte) 'm', (byte) 'p' };
 
@@ -269,7 +269,7 @@ namespace SolveMex
                                 else if (data == "button")
                                 {
 
-                                    mode = data;
+                                    flexMode = data;
 
                                     // Button mode sends a third byte, 0x01, after 'm' 'b'. Pin
                                     // mode sends only two bytes, which is why the check before
@@ -523,7 +523,7 @@ namespace SolveMex
                                 if (currentMode == Mode.FlexMode && toSend.Length >= 2)
                                 {
 
-                                    Console.Write("Setting flex configuration mode to '" + mode + "'... ");
+                                    Console.Write("Setting flex configuration mode to '" + flexMode + "'... ");
 
                                     port.Write(toSend, 0, toSend.Length);
 
@@ -546,7 +546,7 @@ namespace SolveMex
                                 else if (currentMode == Mode.OutputPower && toSend.Length == 2)
                                 {
 
-                                    Console.Write("Setting output power to '" + mode2 + "'... ");
+                                    Console.Write("Setting output power to '" + outputPower + "'... ");
 
                                     port.Write(toSend, 0, toSend.Length);
 
