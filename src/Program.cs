@@ -217,28 +217,28 @@ namespace SolveMex
 
                                     case "high":
 
-                                        toSend = new byte[] { (byte)'o', (byte)0x03 };
+                                        toSend = new byte[] { (byte)'o', 0x03 };
                                         outputPower = data;
 
                                         continue;
 
                                     case "normal":
 
-                                        toSend = new byte[] { (byte)'o', (byte)0x02 };
+                                        toSend = new byte[] { (byte)'o', 0x02 };
                                         outputPower = data;
 
                                         continue;
 
                                     case "low":
 
-                                        toSend = new byte[] { (byte)'o', (byte)0x01 };
+                                        toSend = new byte[] { (byte)'o', 0x01 };
                                         outputPower = data;
 
                                         continue;
 
                                     case "min":
 
-                                        toSend = new byte[] { (byte)'o', (byte)0x00 };
+                                        toSend = new byte[] { (byte)'o', 0x00 };
                                         outputPower = data;
 
                                         continue;
@@ -274,7 +274,7 @@ namespace SolveMex
                                     // Button mode sends a third byte, 0x01, after 'm' 'b'. Pin
                                     // mode sends only two bytes, which is why the check before
                                     // sending uses Length >= 2.
-                                    toSend = new byte[] { (byte)'m', (byte)'b', (byte)0x01 };
+                                    toSend = new byte[] { (byte)'m', (byte)'b', 0x01 };
 
                                     continue;
 
@@ -403,9 +403,8 @@ namespace SolveMex
 
                                                 Console.Write("Channel " + i + ": ");
 
-                                                int channel = i;
                                                 int start = 12; // from chan 1
-                                                start += 5 * (channel - 1);
+                                                start += 5 * (i - 1);
                                                 int from = start - 11;
                                                 int to = start + 11;
 

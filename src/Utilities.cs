@@ -210,11 +210,7 @@ namespace SolveMex
             // are read as UTC, and the cast to long drops the fractional seconds.
             TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1);
 
-            double currentTimeSecondsFloatingPoint = t.TotalSeconds;
-
-            long currentTimeSecondsTruncated = (long) currentTimeSecondsFloatingPoint;
-
-            return currentTimeSecondsTruncated;
+            return (long) t.TotalSeconds;
 
         }
 
